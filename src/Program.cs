@@ -217,8 +217,8 @@ namespace JalvaLin
             // One file per local day, e.g. "20240105.log".
             string datestr = DateTime.Now.ToString("yyyyMMdd") + ".log";
             string LogFilePath = Path.Combine(LogPath, datestr);
-            // "hh" is the 12-hour clock without AM/PM, so morning and evening times look alike.
-            LoggingExtensions.WriteDebug(LogFilePath, $"[{DateTime.Now:yyyy-MM-dd hh:mm:ss:fff}] - {message}");
+            // "HH" is the 24-hour clock, so morning and evening times stay apart.
+            LoggingExtensions.WriteDebug(LogFilePath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss:fff}] - {message}");
         }
         /// <summary>
         /// 列印條碼
