@@ -51,8 +51,7 @@ namespace TorradorBarCodePrint
                 // so the label is laid out in points; the margin bounds come in 1/100 inch.
                 graphics.PageUnit = GraphicsUnit.Point;
                 RectangleF area = new RectangleF(bounds.X * 0.72f, bounds.Y * 0.72f, bounds.Width * 0.72f, bounds.Height * 0.72f);
-                float top = area.Top;
-                top = DrawText(graphics, area, top, font, barCode.Customformatheadertext, barCode.TextAlign);
+                float top = DrawText(graphics, area, area.Top, font, barCode.Customformatheadertext, barCode.TextAlign);
                 graphics.DrawImage(image, AlignLeft(area, image.Width, barCode.TextAlign), top, image.Width, image.Height);
                 top += image.Height;
                 foreach (string text in new[] { barCode.Docno, barCode.Useorgnam, barCode.Date })
@@ -67,7 +66,7 @@ namespace TorradorBarCodePrint
         /// </summary>
         private static float DrawText(Graphics graphics, RectangleF area, float top, Font font, string text, string textAlign)
         {
-            SizeF size = graphics.MeasureString(text ?? string.Empty, font);
+            SizeF size = graphics.MeasureString(text, font);
             graphics.DrawString(text, font, Brushes.Black, AlignLeft(area, size.Width, textAlign), top);
             return top + size.Height;
         }
