@@ -117,7 +117,9 @@ namespace JalvaLin.Tests
         public void PrintPrintsOneLabelAPageOnTheDefaultPrinter()
         {
             string pdfPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
-            string[] before = Directory.Exists(pdfPath) ? Directory.GetFiles(pdfPath) : new string[0];
+            // Made first, so that polling it cannot fail on a machine that has printed nothing yet.
+            Directory.CreateDirectory(pdfPath);
+            string[] before = Directory.GetFiles(pdfPath);
             WriteBarCodes("BarCode/labels.json",
                 "{\"docno\": \"A2026120001\", \"useorgnam\": \"Central Lab\", \"date\": \"2026-12-13\", \"customformatheadertext\": \"Specimen\", \"textAlign\": \"center\"}," +
                 "{\"docno\": \"B2026120002\", \"useorgnam\": \"East Ward\", \"date\": \"2026-12-14\", \"customformatheadertext\": \"Blood\", \"textAlign\": \"right\"}");
