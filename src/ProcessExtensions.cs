@@ -18,19 +18,24 @@ namespace JalvaLin
         {
             // Process.Id is an integer, so the WQL query needs no quoting.
             string query = "Select * From Win32_Process Where ProcessID = " + process.Id;
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
-            ManagementObjectCollection processList = searcher.Get();
-
-            foreach (ManagementObject obj in processList)
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+            using (ManagementObjectCollection processList = searcher.Get())
             {
-                // GetOwner fills this array through its out parameters: index 0 is the user, index
-                // 1 the domain.
-                string[] argList = new string[] { string.Empty, string.Empty };
-                int returnVal = Convert.ToInt32(obj.InvokeMethod("GetOwner", argList));
-                // Zero means success; any other code moves on and can end in the fallback string.
-                if (returnVal == 0)
+                foreach (ManagementObject obj in processList)
                 {
-                    return argList[1] + "\\" + argList[0];
+                    using (obj)
+                    {
+                        // GetOwner fills this array through its out parameters: index 0 is the
+                        // user, index 1 the domain.
+                        string[] argList = new string[] { string.Empty, string.Empty };
+                        int returnVal = Convert.ToInt32(obj.InvokeMethod("GetOwner", argList));
+                        // Zero means success; any other code moves on and can end in the fallback
+                        // string.
+                        if (returnVal == 0)
+                        {
+                            return argList[1] + "\\" + argList[0];
+                        }
+                    }
                 }
             }
 

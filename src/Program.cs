@@ -191,7 +191,7 @@ namespace JalvaLin
                 var processes = IsProcessRunningSameSession(processname, isDeleteAll);
                 // One failed Kill ends the loop, leaving later processes running; the error is
                 // only logged.
-                processes.ToList().ForEach(p => p.Kill());
+                processes.ToList().ForEach(p => { using (p) p.Kill(); });
             }
             catch (Exception ex)
             {
@@ -203,7 +203,8 @@ namespace JalvaLin
         {
             // Filtering by session keeps other users' instances on a shared machine untouched by
             // default.
-            int currentSessionID = Process.GetCurrentProcess().SessionId;
+            int currentSessionID;
+            using (Process current = Process.GetCurrentProcess()) currentSessionID = current.SessionId;
             var allprocess = Process.GetProcessesByName(processName);
             if (IsDeleteAll)
                 return allprocess;
