@@ -119,7 +119,8 @@ namespace JalvaLin.Tests
             string pdfPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
             // Made first, so that polling it cannot fail on a machine that has printed nothing yet.
             Directory.CreateDirectory(pdfPath);
-            string[] before = Directory.GetFiles(pdfPath);
+            // cups-pdf names a file by its title and job number, which restarts with a new cupsd, so an old file may be written anew.
+            DateTime start = DateTime.Now;
             WriteBarCodes("BarCode/labels.json",
                 "{\"docno\": \"A2026120001\", \"useorgnam\": \"Central Lab\", \"date\": \"2026-12-13\", \"customformatheadertext\": \"Specimen\", \"textAlign\": \"center\"}," +
                 "{\"docno\": \"B2026120002\", \"useorgnam\": \"East Ward\", \"date\": \"2026-12-14\", \"customformatheadertext\": \"Blood\", \"textAlign\": \"right\"}");
@@ -129,7 +130,7 @@ namespace JalvaLin.Tests
             for (int tries = 0; tries < 50 && !expected.All(text.Contains); tries++)
             {
                 Thread.Sleep(200);
-                text = string.Concat(Directory.GetFiles(pdfPath).Except(before).Select(pdf =>
+                text = string.Concat(Directory.GetFiles(pdfPath).Where(pdf => File.GetLastWriteTime(pdf) >= start).Select(pdf =>
                 {
                     using (var pdftotext = Process.Start(new ProcessStartInfo("pdftotext", $"\"{pdf}\" -") { UseShellExecute = false, RedirectStandardOutput = true }))
                     {
