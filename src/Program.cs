@@ -43,7 +43,7 @@ namespace JalvaLin
             var handle = GetConsoleWindow();
             // Hides the console window so the launching client shows no flash.
             ShowWindow(handle, SW_HIDE);
-            var nodenameA = "dsicnode";
+            var nodeName = "dsicnode";
             // With no arguments nothing is logged beyond the start line and no log cleanup runs.
             if (args.Length == 0) return;
             try
@@ -52,12 +52,12 @@ namespace JalvaLin
                 var result = Parser.Default.ParseArguments<Options>(args);
                 result.WithParsed(o =>
                 {
-                    string looped = string.Empty;
+                    string portText = string.Empty;
                     int port = 0;
                     if (!string.IsNullOrEmpty(o.port))
                     {
-                        looped = o.port.Replace("clientworker://", "").Replace("/", "");
-                        if (!int.TryParse(looped, out port))
+                        portText = o.port.Replace("clientworker://", "").Replace("/", "");
+                        if (!int.TryParse(portText, out port))
                         {
                             port = 0;
                         }
@@ -68,7 +68,7 @@ namespace JalvaLin
                             WriteLog("開始執行 /initstart");
                             //監控模式
 
-                            killProcess(nodenameA);
+                            killProcess(nodeName);
                             WriteLog("執行結束 /initstart killProcess");
                             using (Process p = new Process())
                             {
@@ -76,7 +76,7 @@ namespace JalvaLin
                                 {
                                     UseShellExecute = false,
                                     WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
-                                    FileName = $"{nodenameA}.exe",
+                                    FileName = $"{nodeName}.exe",
                                     Arguments = "index.bundle.js",
                                     WindowStyle = ProcessWindowStyle.Normal,
                                     CreateNoWindow = true
@@ -87,7 +87,7 @@ namespace JalvaLin
                             break;
                         case Mode.Start:
                             WriteLog("開始執行 /Start");
-                            killProcess(nodenameA);
+                            killProcess(nodeName);
                             WriteLog("執行結束 killProcess");
                             // With port 0 the argument is passed as an empty "--port=", e.g. port
                             // 8080 gives "--port=8080".
@@ -98,7 +98,7 @@ namespace JalvaLin
                                 {
                                     UseShellExecute = false,
                                     WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
-                                    FileName = $"{nodenameA}.exe",
+                                    FileName = $"{nodeName}.exe",
                                     Arguments = $"index.bundle.js --port={(port == 0 ? string.Empty : port.ToString())}",
                                     WindowStyle = ProcessWindowStyle.Normal,
                                     CreateNoWindow = true
@@ -109,7 +109,7 @@ namespace JalvaLin
                             break;
                         case Mode.Delete:
                             WriteLog("開始執行 /delete");
-                            killProcess(nodenameA);
+                            killProcess(nodeName);
                             WriteLog("執行結束 /delete");
                             break;
                         case Mode.Paste:
