@@ -188,7 +188,7 @@ namespace JalvaLin
                 // When "deleteAllProcess" is true, instances in other sessions are killed too;
                 // otherwise only this session's.
                 if (!bool.TryParse(ConfigurationManager.AppSettings["deleteAllProcess"], out bool isDeleteAll)) isDeleteAll = false;
-                var processes = IsProcessRunningSameSession(processname, isDeleteAll);
+                var processes = GetProcessesInSameSession(processname, isDeleteAll);
                 // One failed Kill ends the loop, leaving later processes running; the error is
                 // only logged.
                 processes.ToList().ForEach(p => { using (p) p.Kill(); });
@@ -199,14 +199,14 @@ namespace JalvaLin
                 WriteLog(ex.StackTrace);
             }
         }
-        public static System.Collections.Generic.IEnumerable<Process> IsProcessRunningSameSession(string processName,bool IsDeleteAll)
+        public static System.Collections.Generic.IEnumerable<Process> GetProcessesInSameSession(string processName, bool isDeleteAll)
         {
             // Filtering by session keeps other users' instances on a shared machine untouched by
             // default.
             int currentSessionID;
             using (Process current = Process.GetCurrentProcess()) currentSessionID = current.SessionId;
             var allprocess = Process.GetProcessesByName(processName);
-            if (IsDeleteAll)
+            if (isDeleteAll)
                 return allprocess;
             else
                 return allprocess.Where(p => p.SessionId == currentSessionID);
