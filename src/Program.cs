@@ -217,9 +217,9 @@ namespace JalvaLin
             createIfEmpty();
             // One file per local day, e.g. "20240105.log".
             string datestr = DateTime.Now.ToString("yyyyMMdd") + ".log";
-            string LogFilePath = Path.Combine(LogPath, datestr);
+            string logFilePath = Path.Combine(LogPath, datestr);
             // "HH" is the 24-hour clock, so morning and evening times stay apart.
-            LoggingExtensions.WriteDebug(LogFilePath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss:fff}] - {message}");
+            LoggingExtensions.WriteDebug(logFilePath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss:fff}] - {message}");
         }
         /// <summary>
         /// 列印條碼
