@@ -229,8 +229,7 @@ namespace JalvaLin
         private static bool PrintBarCode(string path)
         {
             // Reads the file as UTF-8 JSON; a malformed file throws and is caught by Main.
-            PrintControl _printControl = JsonConvert.DeserializeObject<PrintControl>(File.ReadAllText(path, Encoding.UTF8));
-            return _printControl.PrintBarCode();
+            return JsonConvert.DeserializeObject<PrintControl>(File.ReadAllText(path, Encoding.UTF8)).PrintBarCode();
         }
         private static void createIfEmpty()
         {
